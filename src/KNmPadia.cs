@@ -1,0 +1,572 @@
+namespace KNmPadiaBD
+{
+    using System;
+    using System.Runtime.InteropServices;
+    using System.ServiceModel;
+    using Midas;
+
+    /// <summary>
+    /// COM clients bind to this GUID and ProgId, and AutoDual exposes the class layout directly, so
+    /// reordering or removing public members can break callers that are already compiled.
+    /// </summary>
+    [ClassInterface(ClassInterfaceType.AutoDual), Guid("F2F661E1-9F0B-46A4-BD6C-8BAAEA2F8E07"), ComVisible(true), ProgId("KNmPadiaBD.KNmPadia")]
+    public class KNmPadia : IKNmPadia, IAppServer, IDisposable
+    {
+        // Fields
+        private ServiceReference.IKNmPadiaWCF com;
+        /// <summary>
+        /// The last login payload, kept so InicializaServer can repeat the login after a reconnect
+        /// without asking the caller again.
+        /// </summary>
+        private object g_data_in;
+        private object g_data_out;
+        private string g_Txterror;
+        /// <summary>
+        /// The two Set_Appserver arguments, kept so a reconnect rebuilds the channel to the same
+        /// endpoint.
+        /// </summary>
+        private string g_valueA;
+        private string g_valueB;
+        /// <summary>
+        /// Appended to the exception type name when a call fails on timeout or connection loss and
+        /// is not retried.
+        /// </summary>
+        private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+
+        // Methods
+        public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
+        {
+            try
+            {
+                // A null result is returned to COM as DBNull.Value, never as null, on both the
+                // first call and the retried calls.
+                object data = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (data == null)
+                {
+                    return DBNull.Value;
+                }
+                return data;
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException)
+            {
+                // After a connection or timeout failure the channel is rebuilt and the login
+                // repeated, then the call is tried once more; a second failure is not caught here.
+                this.InicializaServer();
+                // The retry sends the same Delta and OwnerData again, so the service may receive
+                // the same updates twice if the first call got through.
+                object obj3 = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (obj3 == null)
+                {
+                    return DBNull.Value;
+                }
+                return obj3;
+            }
+            catch (TimeoutException)
+            {
+                this.InicializaServer();
+                object obj4 = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (obj4 == null)
+                {
+                    return DBNull.Value;
+                }
+                return obj4;
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + exception4.Message);
+            }
+        }
+
+        /// <summary>
+        /// A DBNull Data is sent as a one-element array holding an empty string; any other value
+        /// must already be an object array, or the cast throws InvalidCastException outside the try
+        /// block.
+        /// </summary>
+        public object AS_DataRequest(string ProviderName, object Data)
+        {
+            object[] objArray;
+            if (!(Data is DBNull))
+            {
+                objArray = (object[])Data;
+            }
+            else
+            {
+                objArray = new object[1];
+                objArray[0] = "";
+            }
+            try
+            {
+                return this.com.AS_DataRequest(ProviderName, objArray);
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException)
+            {
+                this.InicializaServer();
+                return this.com.AS_DataRequest(ProviderName, objArray);
+            }
+            catch (TimeoutException exception2)
+            {
+                // Timeouts are not retried here, unlike AS_ApplyUpdates and AS_GetRecords.
+                throw new COMException(exception2.GetType().FullName + this.Message);
+            }
+            catch (Exception exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + exception3.Message);
+            }
+        }
+
+        /// <summary>
+        /// Connection failures are not retried, so a command is never sent twice.
+        /// </summary>
+        public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)
+        {
+            try
+            {
+                this.com.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                throw new COMException(exception2.Message);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + this.Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + exception4.Message);
+            }
+        }
+
+        public object AS_GetParams(string ProviderName, ref object OwnerData)
+        {
+            try
+            {
+                return this.com.AS_GetParams(ProviderName, ref OwnerData);
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException)
+            {
+                this.InicializaServer();
+                return this.com.AS_GetParams(ProviderName, ref OwnerData);
+            }
+            catch (TimeoutException exception2)
+            {
+                throw new COMException(exception2.GetType().FullName + this.Message);
+            }
+            catch (Exception exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + exception3.Message);
+            }
+        }
+
+        public object AS_GetProviderNames()
+        {
+            try
+            {
+                return this.com.AS_GetProviderNames();
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException)
+            {
+                this.InicializaServer();
+                return this.com.AS_GetProviderNames();
+            }
+            catch (TimeoutException exception2)
+            {
+                throw new COMException(exception2.GetType().FullName + this.Message);
+            }
+            catch (Exception exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + exception3.Message);
+            }
+        }
+
+        public object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object Params, ref object OwnerData)
+        {
+            // The service is always given a non-null CommandText and never a DBNull Params.
+            if (CommandText == null)
+            {
+                CommandText = "";
+            }
+            if (Params is DBNull)
+            {
+                Params = "";
+            }
+            // Any value that is not an object array, including the empty string set above, is
+            // wrapped in a one-element array. For example, Params = 5 is sent as { 5 }.
+            object[] objArray = (!(Params is object[]) || (Params is DBNull)) ? new object[] { Params } : ((object[])Params);
+            try
+            {
+                object obj2 = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                // On success Params is always reset to an empty string, and the parameters the
+                // service returns in objArray are not copied back to the caller.
+                Params = "";
+                return obj2;
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException)
+            {
+                this.InicializaServer();
+                object obj3 = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                Params = "";
+                return obj3;
+            }
+            catch (TimeoutException)
+            {
+                this.InicializaServer();
+                object obj4 = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                Params = "";
+                return obj4;
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + exception4.Message);
+            }
+        }
+
+        public object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData)
+        {
+            try
+            {
+                return this.com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException)
+            {
+                this.InicializaServer();
+                return this.com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+            }
+            catch (TimeoutException exception2)
+            {
+                throw new COMException(exception2.GetType().FullName + this.Message);
+            }
+            catch (Exception exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + exception3.Message);
+            }
+        }
+
+        /// <summary>
+        /// Connection failures surface as COM errors with the inactivity message, and there is no
+        /// reconnect.
+        /// </summary>
+        public void ActualizarSalidas(string pStCodProg)
+        {
+            try
+            {
+                this.com.ActualizarSalidas(pStCodProg);
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+            }
+        }
+
+        public void AsignaEmpresa(object pDataIN)
+        {
+            try
+            {
+                // pDataIN must be an object array; any other value is reported as an
+                // InvalidCastException turned into a COMException.
+                object[] objArray = (object[])pDataIN;
+                
+                this.com.AsignaEmpresa(objArray);
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+            }
+        }
+
+        public void BuscarPathProgramaArreglo(object pArrPrograma, string pStParams, string pStTipUsua, string pStCodUsua, out object pDataOUT)
+        {
+            try
+            {
+                object[] objArray = (object[])pArrPrograma;
+                object[] objArray2;
+                this.com.BuscarPathProgramaArreglo(objArray, pStParams, pStTipUsua, pStCodUsua, out objArray2);
+                pDataOUT = objArray2;
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+            }
+        }
+
+        public System.DateTime BuscarFechaServidor()
+        {
+            try
+            {
+                return this.com.BuscarFechaServidor();
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+            }
+        }
+
+        /// <summary>
+        /// On a connection or timeout failure the login is redone and the SQL is run once more, so
+        /// it may execute twice if the first attempt reached the server.
+        /// </summary>
+        public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
+        {
+            int num;
+            try
+            {
+                object[] objArray = (object[])pDataIN;
+                object[] objArray2;
+                num = this.com.EjecutarSQL(objArray, out objArray2, out pStError);
+                pDataOUT = objArray2;
+                return num;
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException)
+            {
+                this.InicializaServer();
+                object[] objArray3 = (object[])pDataIN;
+                object[] objArray4;
+                num = this.com.EjecutarSQL(objArray3, out objArray4, out pStError);
+                pDataOUT = objArray4;
+            }
+            catch (TimeoutException)
+            {
+                this.InicializaServer();
+                object[] objArray5 = (object[])pDataIN;
+                object[] objArray6;
+                num = this.com.EjecutarSQL(objArray5, out objArray6, out pStError);
+                pDataOUT = objArray6;
+            }
+            catch (Exception exception5)
+            {
+                throw new COMException(exception5.GetType().FullName + "  " + exception5.Message);
+            }
+            // Reached only after a retried call that succeeded.
+            return num;
+        }
+
+        public int GenerarRMT(object pDataIN)
+        {
+            try
+            {
+                object[] objArray = (object[])pDataIN;
+                int num =this.com.GenerarRMT(objArray);
+                return num;
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                throw new COMException(exception2.GetType().FullName + "  " + this.Message);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + "  " + this.Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+            }
+        }
+
+        public int Generic(object pDataIN, out object pDataOUT)
+        {
+            object[] objArray;
+            // DBNull is sent as { "" }; the cast in the else branch runs outside the try block, so
+            // a wrong type escapes as InvalidCastException.
+            if (pDataIN is DBNull)
+            {
+                objArray = new object[1];
+                objArray[0] = "";
+            }
+            else
+            {
+                objArray = (object[])pDataIN;
+            }
+            try
+            {
+                object[] objArray2;
+                int num = this.com.Generic(objArray, out objArray2);
+                pDataOUT = objArray2;
+                return num;
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                throw new COMException(exception2.GetType().FullName + this.Message);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + this.Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + exception4.Message);
+            }
+        }
+
+        /// <summary>
+        /// Set_Appserver must have been called first so the saved endpoint is set. A login result
+        /// of 1 is treated as failure and raised with the service's error text.
+        /// </summary>
+        private void InicializaServer()
+        {
+            this.Set_Appserver(this.g_valueA, this.g_valueB);
+            // ProgramLogin also replaces g_data_in with the same payload and refreshes g_data_out
+            // and g_Txterror.
+            if (this.ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror) == 1)
+            {
+                throw new COMException(this.g_Txterror);
+            }
+        }
+
+        /// <summary>
+        /// Must follow Set_Appserver, because com is only assigned there. The payload is saved
+        /// before the call so a later reconnect can reuse it.
+        /// </summary>
+        public int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError)
+        {
+            try
+            {
+                
+                this.g_data_in = p_data_in;
+
+                object[] objArray = (object[])p_data_in;
+                object[] objArray2;
+                int num = this.com.ProgramLogin(objArray, out objArray2, out p_txtError);
+                p_data_out = objArray2;
+                return num;
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                // Connection and timeout failures are reported through the return values, with 0
+                // and the message, instead of being thrown.
+                p_data_out = 0;
+                p_txtError = exception2.Message;
+                return 0;
+            }
+            catch (TimeoutException exception3)
+            {
+                p_data_out = 0;
+                p_txtError = exception3.Message;
+                return 0;
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.Message);
+            }
+        }
+
+        public void Set_Appserver(string valueA, string valueB)
+        {
+            this.g_valueA = valueA;
+            this.g_valueB = valueB;
+            // Replaces the channel without closing the previous one.
+            this.com =new KactusDiscovery.ServiceWrapper<KNmPadiaBD.ServiceReference.IKNmPadiaWCF>(valueA, valueB).Channel;
+        }
+
+        private void OnChannelFaulted(object sender, EventArgs e)
+        {
+        }
+
+        public void Dispose()
+        {
+            if (this.com != null)
+            {
+                // A faulted channel must be aborted, because calling Close on it throws.
+                if (((IClientChannel)this.com).State == CommunicationState.Faulted)
+                {
+                    ((IClientChannel)this.com).Abort();
+                }
+                else
+                {
+                    ((IClientChannel)this.com).Close();
+                }
+            }
+        }
+    }
+}
