@@ -26,7 +26,7 @@ namespace KNmPadiaBD.ServiceReference
         object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object[] Params, ref object OwnerData);
         [ServiceKnownType(typeof(object[])), OperationContract(Action="http://kactus/IKNmPadiaWCF/AS_DataRequest", ReplyAction="http://kactus/IKNmPadiaWCF/AS_DataRequestResponse")]
         object AS_DataRequest(string ProviderName, object[] Data);
-        [OperationContract(Action="http://kactus/IKNmPadiaWCF/AS_GetProviderNames", ReplyAction="http://kactus/IKNmPadiaWCF/AS_GetProviderNamesResponse")]
+        [OperationContract(Action="http://kactus/IKNmPadiaWCF/AS_GetProviderNames", ReplyAction="http://kactus/IKNmPadiaWCF/AS_GetProviderNamesResponse"), ServiceKnownType(typeof(object[]))]
         object AS_GetProviderNames();
         [OperationContract(Action="http://kactus/IKNmPadiaWCF/AS_GetParams", ReplyAction="http://kactus/IKNmPadiaWCF/AS_GetParamsResponse"), ServiceKnownType(typeof(object[]))]
         object AS_GetParams(string ProviderName, ref object OwnerData);
