@@ -105,6 +105,8 @@ namespace KNmPadiaBD.Tests
             this.Sql("CREATE TABLE clientes (codigo, nombre)");
             Assert.Equal(new object[] { 2 }, this.Sql("INSERT INTO clientes VALUES (@p1, @p2), (@p3, @p4)", 1, "Ana", 2, "Luis"));
             Assert.Equal(new object[] { new object[] { 2L, "Luis" } }, this.Sql("SELECT codigo, nombre FROM clientes WHERE codigo = @p1", 2));
+            // A reply above the binding's default 64 KB limit.
+            Assert.Equal(70000, ((string)((object[])this.Sql("SELECT printf('%.*c', 70000, 'x')")[0])[0]).Length);
             object dataOut;
             string error;
             Assert.Equal(1, this.padia.EjecutarSQL(new object[] { "SELECT * FROM nada" }, out dataOut, out error));
@@ -149,6 +151,7 @@ namespace KNmPadiaBD.Tests
             int recsOut;
             object parameters = 5;
             this.appServer.AS_GetRecords("salidas", -1, out recsOut, 0, "SELECT * FROM salidas WHERE programa = @p1", ref parameters, ref this.ownerData);
+            Assert.Equal("", parameters);
             Assert.Equal(new object[] { 5 }, this.appServer.AS_GetParams("salidas", ref this.ownerData));
         }
 
@@ -163,6 +166,7 @@ namespace KNmPadiaBD.Tests
             Assert.Equal(new object[] { new object[] { "A", "a" }, new object[] { "B", "b" } }, records);
             Assert.Equal(2, recsOut);
             Assert.Equal("", parameters);
+            Assert.Equal(new object[] { "" }, this.appServer.AS_GetParams("programas", ref this.ownerData));
             Assert.Equal(new object[] { "B", "b" }, this.appServer.AS_RowRequest("programas", "B", 0, ref this.ownerData));
             Assert.Equal(new object[] { "programas", 1, 2 }, this.appServer.AS_DataRequest("programas", new object[] { 1, 2 }));
             Assert.Equal(new object[] { "programas", "" }, this.appServer.AS_DataRequest("programas", DBNull.Value));
