@@ -119,14 +119,12 @@ namespace AppServer
                         Message request = encoder.ReadMessage(new ArraySegment<byte>(data), buffers);
                         ArraySegment<byte> reply = encoder.WriteMessage(this.Dispatch(service, request, encoder.MessageVersion), int.MaxValue, buffers);
                         stream.WriteByte(0x06);
-                        for (uint size = (uint)reply.Count; ; size >>= 7)
+                        uint size = (uint)reply.Count;
+                        for (; size >= 0x80; size >>= 7)
                         {
-                            stream.WriteByte((byte)(size < 0x80 ? size : (size & 0x7F) | 0x80));
-                            if (size < 0x80)
-                            {
-                                break;
-                            }
+                            stream.WriteByte((byte)(size | 0x80));
                         }
+                        stream.WriteByte((byte)size);
                         stream.Write(reply.Array, reply.Offset, reply.Count);
                     }
                     stream.WriteByte(0x07);
