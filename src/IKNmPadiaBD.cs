@@ -10,7 +10,7 @@ namespace KNmPadiaBD
     [Guid("0803BB06-F153-4FB7-A4DF-2B9B17D13789"), ComVisible(true)]
     public interface IKNmPadia
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();

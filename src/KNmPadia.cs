@@ -25,8 +25,8 @@ namespace KNmPadiaBD
         /// The two Set_Appserver arguments, kept so a reconnect rebuilds the channel to the same
         /// endpoint.
         /// </summary>
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
         /// <summary>
         /// Appended to the exception type name when a call fails on timeout or connection loss and
         /// is not retried.
@@ -491,7 +491,7 @@ namespace KNmPadiaBD
         /// </summary>
         private void InicializaServer()
         {
-            this.Set_Appserver(this.g_valueA, this.g_valueB);
+            this.Set_Appserver(this.g_host, this.g_port);
             // ProgramLogin also replaces g_data_in with the same payload and refreshes g_data_out
             // and g_Txterror.
             if (this.ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror) == 1)
@@ -541,12 +541,12 @@ namespace KNmPadiaBD
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            this.g_valueA = valueA;
-            this.g_valueB = valueB;
+            this.g_host = host;
+            this.g_port = port;
             // Replaces the channel without closing the previous one.
-            this.com =new KactusDiscovery.ServiceWrapper<KNmPadiaBD.ServiceReference.IKNmPadiaWCF>(valueA, valueB).Channel;
+            this.com =new KactusDiscovery.ServiceWrapper<KNmPadiaBD.ServiceReference.IKNmPadiaWCF>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)

@@ -5,7 +5,7 @@ namespace KactusDiscovery
     using System.Xml;
 
     /// <summary>
-    /// Builds the net.tcp channel to the application server at net.tcp://{valueA}:{valueB}/KNmPadiaWCF,
+    /// Builds the net.tcp channel to the application server at net.tcp://{host}:{port}/KNmPadiaWCF,
     /// with no security and message limits raised above the 64 KB default, so large replies can be read.
     /// </summary>
     public class ServiceWrapper<T>
@@ -14,13 +14,13 @@ namespace KactusDiscovery
         private readonly T channel;
 
         // Methods
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string port)
         {
             NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
             binding.MaxReceivedMessageSize = int.MaxValue;
             binding.MaxBufferSize = int.MaxValue;
             binding.ReaderQuotas = XmlDictionaryReaderQuotas.Max;
-            EndpointAddress address = new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/KNmPadiaWCF");
+            EndpointAddress address = new EndpointAddress("net.tcp://" + host + ":" + port + "/KNmPadiaWCF");
             ChannelFactory<T> factory = new ChannelFactory<T>(binding, address);
             this.channel = factory.CreateChannel();
         }
