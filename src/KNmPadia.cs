@@ -58,22 +58,22 @@ namespace KNmPadiaBD
                 this.InicializaServer();
                 // The retry sends the same Delta and OwnerData again, so the service may receive
                 // the same updates twice if the first call got through.
-                object obj3 = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obj3 == null)
+                object data = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (data == null)
                 {
                     return DBNull.Value;
                 }
-                return obj3;
+                return data;
             }
             catch (TimeoutException)
             {
                 this.InicializaServer();
-                object obj4 = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obj4 == null)
+                object data = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (data == null)
                 {
                     return DBNull.Value;
                 }
-                return obj4;
+                return data;
             }
             catch (Exception exception)
             {
@@ -88,19 +88,18 @@ namespace KNmPadiaBD
         /// </summary>
         public object AS_DataRequest(string ProviderName, object Data)
         {
-            object[] objArray;
+            object[] dataIn;
             if (!(Data is DBNull))
             {
-                objArray = (object[])Data;
+                dataIn = (object[])Data;
             }
             else
             {
-                objArray = new object[1];
-                objArray[0] = "";
+                dataIn = new object[] { "" };
             }
             try
             {
-                return this.com.AS_DataRequest(ProviderName, objArray);
+                return this.com.AS_DataRequest(ProviderName, dataIn);
             }
             catch (FaultException exception)
             {
@@ -109,7 +108,7 @@ namespace KNmPadiaBD
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                return this.com.AS_DataRequest(ProviderName, objArray);
+                return this.com.AS_DataRequest(ProviderName, dataIn);
             }
             catch (TimeoutException exception)
             {
@@ -212,14 +211,14 @@ namespace KNmPadiaBD
             }
             // Any value that is not an object array, including the empty string set above, is
             // wrapped in a one-element array. For example, Params = 5 is sent as { 5 }.
-            object[] objArray = (!(Params is object[]) || (Params is DBNull)) ? new object[] { Params } : ((object[])Params);
+            object[] parameters = Params as object[] ?? new object[] { Params };
             try
             {
-                object obj2 = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                object data = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parameters, ref OwnerData);
                 // On success Params is always reset to an empty string, and the parameters the
-                // service returns in objArray are not copied back to the caller.
+                // service returns are not copied back to the caller.
                 Params = "";
-                return obj2;
+                return data;
             }
             catch (FaultException exception)
             {
@@ -228,16 +227,16 @@ namespace KNmPadiaBD
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                object obj3 = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                object data = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parameters, ref OwnerData);
                 Params = "";
-                return obj3;
+                return data;
             }
             catch (TimeoutException)
             {
                 this.InicializaServer();
-                object obj4 = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                object data = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parameters, ref OwnerData);
                 Params = "";
-                return obj4;
+                return data;
             }
             catch (Exception exception)
             {
@@ -304,9 +303,7 @@ namespace KNmPadiaBD
             {
                 // pDataIN must be an object array; any other value is reported as an
                 // InvalidCastException turned into a COMException.
-                object[] objArray = (object[])pDataIN;
-                
-                this.com.AsignaEmpresa(objArray);
+                this.com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException exception)
             {
@@ -330,10 +327,9 @@ namespace KNmPadiaBD
         {
             try
             {
-                object[] objArray = (object[])pArrPrograma;
-                object[] objArray2;
-                this.com.BuscarPathProgramaArreglo(objArray, pStParams, pStTipUsua, pStCodUsua, out objArray2);
-                pDataOUT = objArray2;
+                object[] dataOut;
+                this.com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out dataOut);
+                pDataOUT = dataOut;
             }
             catch (FaultException exception)
             {
@@ -383,14 +379,13 @@ namespace KNmPadiaBD
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
-            int num;
+            int result;
             try
             {
-                object[] objArray = (object[])pDataIN;
-                object[] objArray2;
-                num = this.com.EjecutarSQL(objArray, out objArray2, out pStError);
-                pDataOUT = objArray2;
-                return num;
+                object[] dataOut;
+                result = this.com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                pDataOUT = dataOut;
+                return result;
             }
             catch (FaultException exception)
             {
@@ -399,34 +394,30 @@ namespace KNmPadiaBD
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                object[] objArray3 = (object[])pDataIN;
-                object[] objArray4;
-                num = this.com.EjecutarSQL(objArray3, out objArray4, out pStError);
-                pDataOUT = objArray4;
+                object[] dataOut;
+                result = this.com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                pDataOUT = dataOut;
             }
             catch (TimeoutException)
             {
                 this.InicializaServer();
-                object[] objArray5 = (object[])pDataIN;
-                object[] objArray6;
-                num = this.com.EjecutarSQL(objArray5, out objArray6, out pStError);
-                pDataOUT = objArray6;
+                object[] dataOut;
+                result = this.com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                pDataOUT = dataOut;
             }
             catch (Exception exception)
             {
                 throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
             // Reached only after a retried call that succeeded.
-            return num;
+            return result;
         }
 
         public int GenerarRMT(object pDataIN)
         {
             try
             {
-                object[] objArray = (object[])pDataIN;
-                int num =this.com.GenerarRMT(objArray);
-                return num;
+                return this.com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException exception)
             {
@@ -448,24 +439,23 @@ namespace KNmPadiaBD
 
         public int Generic(object pDataIN, out object pDataOUT)
         {
-            object[] objArray;
+            object[] dataIn;
             // DBNull is sent as { "" }; the cast in the else branch runs outside the try block, so
             // a wrong type escapes as InvalidCastException.
             if (pDataIN is DBNull)
             {
-                objArray = new object[1];
-                objArray[0] = "";
+                dataIn = new object[] { "" };
             }
             else
             {
-                objArray = (object[])pDataIN;
+                dataIn = (object[])pDataIN;
             }
             try
             {
-                object[] objArray2;
-                int num = this.com.Generic(objArray, out objArray2);
-                pDataOUT = objArray2;
-                return num;
+                object[] dataOut;
+                int result = this.com.Generic(dataIn, out dataOut);
+                pDataOUT = dataOut;
+                return result;
             }
             catch (FaultException exception)
             {
@@ -508,14 +498,11 @@ namespace KNmPadiaBD
         {
             try
             {
-                
                 this.g_data_in = p_data_in;
-
-                object[] objArray = (object[])p_data_in;
-                object[] objArray2;
-                int num = this.com.ProgramLogin(objArray, out objArray2, out p_txtError);
-                p_data_out = objArray2;
-                return num;
+                object[] dataOut;
+                int result = this.com.ProgramLogin((object[])p_data_in, out dataOut, out p_txtError);
+                p_data_out = dataOut;
+                return result;
             }
             catch (FaultException exception)
             {
