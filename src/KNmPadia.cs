@@ -349,7 +349,7 @@ namespace KNmPadiaBD
             }
         }
 
-        public System.DateTime BuscarFechaServidor()
+        public DateTime BuscarFechaServidor()
         {
             try
             {
@@ -533,7 +533,7 @@ namespace KNmPadiaBD
             this.g_host = host;
             this.g_port = port;
             // Replaces the channel without closing the previous one.
-            this.com =new KactusDiscovery.ServiceWrapper<KNmPadiaBD.ServiceReference.IKNmPadiaWCF>(host, port).Channel;
+            this.com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPadiaWCF>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
