@@ -13,7 +13,7 @@ namespace KNmPadiaBD
     public class KNmPadia : IKNmPadia, IAppServer, IDisposable
     {
         // Fields
-        private ServiceReference.IKNmPadiaWCF com;
+        private ServiceReference.IKNmPadiaWCF channel;
         /// <summary>
         /// The last login payload, kept so InicializaServer can repeat the login after a reconnect
         /// without asking the caller again.
@@ -40,7 +40,7 @@ namespace KNmPadiaBD
             {
                 // A null result is returned to COM as DBNull.Value, never as null, on both the
                 // first call and the retried calls.
-                object data = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object data = this.channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (data == null)
                 {
                     return DBNull.Value;
@@ -58,7 +58,7 @@ namespace KNmPadiaBD
                 this.InicializaServer();
                 // The retry sends the same Delta and OwnerData again, so the service may receive
                 // the same updates twice if the first call got through.
-                object data = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object data = this.channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (data == null)
                 {
                     return DBNull.Value;
@@ -68,7 +68,7 @@ namespace KNmPadiaBD
             catch (TimeoutException)
             {
                 this.InicializaServer();
-                object data = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object data = this.channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (data == null)
                 {
                     return DBNull.Value;
@@ -99,7 +99,7 @@ namespace KNmPadiaBD
             }
             try
             {
-                return this.com.AS_DataRequest(ProviderName, dataIn);
+                return this.channel.AS_DataRequest(ProviderName, dataIn);
             }
             catch (FaultException exception)
             {
@@ -108,7 +108,7 @@ namespace KNmPadiaBD
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                return this.com.AS_DataRequest(ProviderName, dataIn);
+                return this.channel.AS_DataRequest(ProviderName, dataIn);
             }
             catch (TimeoutException exception)
             {
@@ -128,7 +128,7 @@ namespace KNmPadiaBD
         {
             try
             {
-                this.com.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
+                this.channel.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
             }
             catch (FaultException exception)
             {
@@ -152,7 +152,7 @@ namespace KNmPadiaBD
         {
             try
             {
-                return this.com.AS_GetParams(ProviderName, ref OwnerData);
+                return this.channel.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (FaultException exception)
             {
@@ -161,7 +161,7 @@ namespace KNmPadiaBD
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                return this.com.AS_GetParams(ProviderName, ref OwnerData);
+                return this.channel.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (TimeoutException exception)
             {
@@ -177,7 +177,7 @@ namespace KNmPadiaBD
         {
             try
             {
-                return this.com.AS_GetProviderNames();
+                return this.channel.AS_GetProviderNames();
             }
             catch (FaultException exception)
             {
@@ -186,7 +186,7 @@ namespace KNmPadiaBD
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                return this.com.AS_GetProviderNames();
+                return this.channel.AS_GetProviderNames();
             }
             catch (TimeoutException exception)
             {
@@ -214,7 +214,7 @@ namespace KNmPadiaBD
             object[] parameters = Params as object[] ?? new object[] { Params };
             try
             {
-                object data = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parameters, ref OwnerData);
+                object data = this.channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parameters, ref OwnerData);
                 // On success Params is always reset to an empty string, and the parameters the
                 // service returns are not copied back to the caller.
                 Params = "";
@@ -227,14 +227,14 @@ namespace KNmPadiaBD
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                object data = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parameters, ref OwnerData);
+                object data = this.channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parameters, ref OwnerData);
                 Params = "";
                 return data;
             }
             catch (TimeoutException)
             {
                 this.InicializaServer();
-                object data = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parameters, ref OwnerData);
+                object data = this.channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parameters, ref OwnerData);
                 Params = "";
                 return data;
             }
@@ -248,7 +248,7 @@ namespace KNmPadiaBD
         {
             try
             {
-                return this.com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+                return this.channel.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (FaultException exception)
             {
@@ -257,7 +257,7 @@ namespace KNmPadiaBD
             catch (CommunicationException)
             {
                 this.InicializaServer();
-                return this.com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+                return this.channel.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (TimeoutException exception)
             {
@@ -277,7 +277,7 @@ namespace KNmPadiaBD
         {
             try
             {
-                this.com.ActualizarSalidas(pStCodProg);
+                this.channel.ActualizarSalidas(pStCodProg);
             }
             catch (FaultException exception)
             {
@@ -303,7 +303,7 @@ namespace KNmPadiaBD
             {
                 // pDataIN must be an object array; any other value is reported as an
                 // InvalidCastException turned into a COMException.
-                this.com.AsignaEmpresa((object[])pDataIN);
+                this.channel.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException exception)
             {
@@ -328,7 +328,7 @@ namespace KNmPadiaBD
             try
             {
                 object[] dataOut;
-                this.com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out dataOut);
+                this.channel.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out dataOut);
                 pDataOUT = dataOut;
             }
             catch (FaultException exception)
@@ -353,7 +353,7 @@ namespace KNmPadiaBD
         {
             try
             {
-                return this.com.BuscarFechaServidor();
+                return this.channel.BuscarFechaServidor();
             }
             catch (FaultException exception)
             {
@@ -383,7 +383,7 @@ namespace KNmPadiaBD
             try
             {
                 object[] dataOut;
-                result = this.com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                result = this.channel.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
                 pDataOUT = dataOut;
                 return result;
             }
@@ -395,14 +395,14 @@ namespace KNmPadiaBD
             {
                 this.InicializaServer();
                 object[] dataOut;
-                result = this.com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                result = this.channel.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
                 pDataOUT = dataOut;
             }
             catch (TimeoutException)
             {
                 this.InicializaServer();
                 object[] dataOut;
-                result = this.com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                result = this.channel.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
                 pDataOUT = dataOut;
             }
             catch (Exception exception)
@@ -417,7 +417,7 @@ namespace KNmPadiaBD
         {
             try
             {
-                return this.com.GenerarRMT((object[])pDataIN);
+                return this.channel.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException exception)
             {
@@ -453,7 +453,7 @@ namespace KNmPadiaBD
             try
             {
                 object[] dataOut;
-                int result = this.com.Generic(dataIn, out dataOut);
+                int result = this.channel.Generic(dataIn, out dataOut);
                 pDataOUT = dataOut;
                 return result;
             }
@@ -491,7 +491,7 @@ namespace KNmPadiaBD
         }
 
         /// <summary>
-        /// Must follow Set_Appserver, because com is only assigned there. The payload is saved
+        /// Must follow Set_Appserver, because channel is only assigned there. The payload is saved
         /// before the call so a later reconnect can reuse it.
         /// </summary>
         public int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError)
@@ -500,7 +500,7 @@ namespace KNmPadiaBD
             {
                 this.g_data_in = p_data_in;
                 object[] dataOut;
-                int result = this.com.ProgramLogin((object[])p_data_in, out dataOut, out p_txtError);
+                int result = this.channel.ProgramLogin((object[])p_data_in, out dataOut, out p_txtError);
                 p_data_out = dataOut;
                 return result;
             }
@@ -533,7 +533,7 @@ namespace KNmPadiaBD
             this.g_host = host;
             this.g_port = port;
             // Replaces the channel without closing the previous one.
-            this.com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPadiaWCF>(host, port).Channel;
+            this.channel = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPadiaWCF>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
@@ -542,16 +542,16 @@ namespace KNmPadiaBD
 
         public void Dispose()
         {
-            if (this.com != null)
+            if (this.channel != null)
             {
                 // A faulted channel must be aborted, because calling Close on it throws.
-                if (((IClientChannel)this.com).State == CommunicationState.Faulted)
+                if (((IClientChannel)this.channel).State == CommunicationState.Faulted)
                 {
-                    ((IClientChannel)this.com).Abort();
+                    ((IClientChannel)this.channel).Abort();
                 }
                 else
                 {
-                    ((IClientChannel)this.com).Close();
+                    ((IClientChannel)this.channel).Close();
                 }
             }
         }
