@@ -477,7 +477,7 @@ namespace KNmPadiaBD
 
         /// <summary>
         /// Set_Appserver must have been called first so the saved endpoint is set. A login result
-        /// of 1 is treated as failure and raised with the service's error text.
+        /// of 1 is treated as failure and raised with its error text.
         /// </summary>
         private void InicializaServer()
         {
@@ -510,17 +510,17 @@ namespace KNmPadiaBD
             }
             catch (CommunicationException exception)
             {
-                // Connection and timeout failures are reported through the return values, with 0
+                // Connection and timeout failures are reported through the return values, with 1
                 // and the message, instead of being thrown.
                 p_data_out = 0;
                 p_txtError = exception.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException exception)
             {
                 p_data_out = 0;
                 p_txtError = exception.Message;
-                return 0;
+                return 1;
             }
             catch (Exception exception)
             {
