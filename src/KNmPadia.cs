@@ -532,7 +532,11 @@ namespace KNmPadiaBD
         {
             this.g_host = host;
             this.g_port = port;
-            // Replaces the channel without closing the previous one.
+            // The previous channel is aborted, not closed: after a lost connection Close would fail.
+            if (this.channel != null)
+            {
+                ((IClientChannel)this.channel).Abort();
+            }
             this.channel = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPadiaWCF>(host, port).Channel;
         }
 
