@@ -548,14 +548,22 @@ namespace KNmPadiaBD
         {
             if (this.channel != null)
             {
-                // A faulted channel must be aborted, because calling Close on it throws.
+                // A faulted channel must be aborted, because calling Close on it throws; so must an
+                // open one whose connection is lost, which Close finds out.
                 if (((IClientChannel)this.channel).State == CommunicationState.Faulted)
                 {
                     ((IClientChannel)this.channel).Abort();
                 }
                 else
                 {
-                    ((IClientChannel)this.channel).Close();
+                    try
+                    {
+                        ((IClientChannel)this.channel).Close();
+                    }
+                    catch (CommunicationException)
+                    {
+                        ((IClientChannel)this.channel).Abort();
+                    }
                 }
             }
         }

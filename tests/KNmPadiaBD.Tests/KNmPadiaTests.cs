@@ -221,6 +221,15 @@ namespace KNmPadiaBD.Tests
             this.bridge.Dispose();
         }
 
+        [Fact]
+        public void DisposeAbortsAnOpenChannelWhoseConnectionIsLost()
+        {
+            this.LogIn();
+            this.Restart();
+            Assert.Throws<COMException>(() => this.padia.ActualizarSalidas("NOM"));
+            this.bridge.Dispose();
+        }
+
         private void LogIn()
         {
             object dataOut;
